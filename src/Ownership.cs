@@ -37,9 +37,9 @@ internal static class Ownership
 
     private const float GrabHintRange = 5f;
 
-    private const byte ClaimEvent = 190;
+    private const byte ClaimEvent = Net.OwnerSet;
 
-    private const byte UnclaimEvent = 191;
+    private const byte UnclaimEvent = Net.OwnerCleared;
 
     /// <summary>
     /// Claims are resent to each new player, and to all players at the start of each level, at
@@ -1085,7 +1085,7 @@ internal static class Ownership
         return avatar.photonView.ViewID;
     }
 
-    private static PlayerAvatar LocalAvatar()
+    internal static PlayerAvatar LocalAvatar()
     {
         if (PlayerController.instance == null)
         {
@@ -1219,7 +1219,7 @@ internal static class Ownership
         return itemName;
     }
 
-    private static string PlayerName(PlayerAvatar avatar)
+    internal static string PlayerName(PlayerAvatar avatar)
     {
         if (avatar == null || avatar.photonView == null || avatar.photonView.Owner == null)
         {
