@@ -72,7 +72,6 @@ public static class Host
         managers.AddComponent<StatsManager>();
         managers.AddComponent<ShopManager>();
         managers.AddComponent<PunManager>();
-        managers.AddComponent<ExtractionPoint>();
 
         var alice = new Player(1, "Alice");
         var bob = new Player(2, "Bob");

@@ -46,6 +46,7 @@ internal static class Respawn
             // Leaving multiplayer or the room drops every respawn in progress.
             pending.Clear();
             countdowns.Clear();
+            messageUntil = 0f;
             return;
         }
 
