@@ -50,4 +50,21 @@ public class RespawnTests
         Assert.Equal(new[] { 2 }, options.TargetActors);
         Assert.Equal("Respawning is turned off.", ((object[])content)[1]);
     }
+
+    [Fact]
+    public void ARespawnOutlivedByItsLevelRevivesNobodyButEndsTheCountdown()
+    {
+        var me = Harness.Start(RunManager.Level.Truck);
+        me.playerHealth.Hurt(100);
+        Harness.Run(0.5f, KeyCode.T);
+
+        Assert.Contains("You're already respawning.", Harness.Run(0.1f, KeyCode.T));
+
+        RunManager.instance.ChangeLevel(RunManager.Level.Shop);
+        var drawn = Harness.Run(2f);
+
+        Assert.True(GameAccess.IsDisabled(me));
+        Assert.Equal(Net.RespawnFinish, PhotonNetwork.Sent[^1].Code);
+        Assert.Equal("Press T to respawn", drawn[^1]);
+    }
 }
