@@ -169,7 +169,7 @@ public class OwnershipTests
         Start(RunManager.Level.Truck, asHost: false);
         var gun = Spawn("Gun", 501);
         Receive(3, Net.OwnerSet, 501, "Item Gun/1", "steam-carol", "Carol", true, false);
-        PhotonNetwork.Receive(new EventData { Code = Net.OwnerSet, Sender = 2, CustomData = new object[] { 501, "Item Gun/1", "steam-bob", "Bob", true, false } });
+        PhotonNetwork.Receive(new EventData { Code = Net.OwnerSet, Sender = 2, CustomData = new object[] { "AnotherMod", 501, "Item Gun/1", "steam-bob", "Bob", true, false } });
         Run(0.1f);
         Assert.True(PhysGrabber.instance.Grab(gun));
 
