@@ -43,7 +43,7 @@ internal static class Respawn
     {
         if (!InMultiplayerRoom)
         {
-            // Leaving multiplayer or the room drops every respawn in progress.
+            // Leaving multiplayer or the room drops every respawn in progress and the message on screen.
             pending.Clear();
             countdowns.Clear();
             messageUntil = 0f;

@@ -83,11 +83,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => gameObject.GetComponent<T>();
     }
 
-    public class Behaviour : Component
-    {
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
     }
 
@@ -271,7 +267,7 @@ namespace UnityEngine
     }
 
     /// A camera looking along its transform's forward, with a 60° vertical field of view.
-    public sealed class Camera : Behaviour
+    public sealed class Camera : Component
     {
         public static Camera main => Object.Live.Select(o => o.GetComponent<Camera>()).FirstOrDefault(c => c != null);
 
