@@ -72,7 +72,7 @@ internal static class Harness
     }
 
     /// <summary>
-    /// Places an item of that kind on a view, 3 m in front of a camera at the origin.
+    /// Places an item of that kind on a view, that far (3 m unless said) in front of a camera at the origin.
     /// </summary>
     internal static PhysGrabObject Spawn(string itemName, int viewId, SemiFunc.itemType type = SemiFunc.itemType.tool, float distance = 3f)
     {
