@@ -69,17 +69,17 @@ internal static class Ownership
     /// <summary>
     /// These map instance names to buyers and persist across levels until forgotten.
     /// </summary>
-    private static readonly Dictionary<string, Ownership.Owner> owners = new Dictionary<string, Ownership.Owner>();
+    private static readonly Dictionary<string, Owner> owners = new Dictionary<string, Owner>();
     /// <summary>
     /// These hold buyers per item name, first in first out, not yet tied to a placed instance.
     /// </summary>
-    private static readonly Dictionary<string, Queue<Ownership.Owner>> waiting = new Dictionary<string, Queue<Ownership.Owner>>();
+    private static readonly Dictionary<string, Queue<Owner>> waiting = new Dictionary<string, Queue<Owner>>();
     private static HashSet<string> previousLevelNames = new HashSet<string>();
     private static HashSet<string> nextLevelNames = new HashSet<string>();
     /// <summary>
     /// Entries cover this level's instances, with null meaning the instance has no owner.
     /// </summary>
-    private static readonly Dictionary<string, Ownership.Owner> levelItems = new Dictionary<string, Ownership.Owner>();
+    private static readonly Dictionary<string, Owner> levelItems = new Dictionary<string, Owner>();
     private static readonly Dictionary<string, int> levelViews = new Dictionary<string, int>();
     /// <summary>
     /// Each entry records the last avatar to grab a shop item, keyed by view ID. It is the fallback
@@ -91,7 +91,7 @@ internal static class Ownership
     /// <summary>
     /// On the host this is the authority, and on clients it mirrors the host's events.
     /// </summary>
-    private static readonly Dictionary<int, Ownership.Claim> claims = new Dictionary<int, Ownership.Claim>();
+    private static readonly Dictionary<int, Claim> claims = new Dictionary<int, Claim>();
 
     private static bool HostActive =>
         PhotonNetwork.IsMasterClient && GameManager.instance != null && GameManager.Multiplayer() && Plugin.OwnershipEnabled.Value;
@@ -285,11 +285,11 @@ internal static class Ownership
 
         if (!waiting.TryGetValue(itemName, out var queue))
         {
-            queue = new Queue<Ownership.Owner>();
+            queue = new Queue<Owner>();
             waiting[itemName] = queue;
         }
 
-        queue.Enqueue(new Ownership.Owner
+        queue.Enqueue(new Owner
         {
             SteamId = steamId,
             Name = PlayerName(buyer),
@@ -328,7 +328,7 @@ internal static class Ownership
         StartLevelIfNew();
 
         var itemName = ItemNameOf(name);
-        Ownership.Owner owner = null;
+        Owner owner = null;
 
         // An instance name that was present last level keeps the owner it already had, which may
         // be none. Any other name is a new instance: a stale owner under that name is discarded,
@@ -391,7 +391,7 @@ internal static class Ownership
         }
     }
 
-    private static void AddClaim(int viewId, string name, Ownership.Owner owner)
+    private static void AddClaim(int viewId, string name, Owner owner)
     {
         var photon = PhotonView.Find(viewId);
 
@@ -402,7 +402,7 @@ internal static class Ownership
 
         var isUpgrade = photon.GetComponent<ItemUpgrade>() != null;
 
-        var claim = new Ownership.Claim
+        var claim = new Claim
         {
             ViewId = viewId,
             InstanceName = name,
@@ -423,7 +423,7 @@ internal static class Ownership
         SendClaim(claim, -1);
     }
 
-    private static void SendClaim(Ownership.Claim claim, int actor)
+    private static void SendClaim(Claim claim, int actor)
     {
         // The field order here must match what OnEvent reads: view, instance name, Steam ID, name,
         // grab lock, use lock. A negative actor sends to all other players.
@@ -511,7 +511,7 @@ internal static class Ownership
             }
         }
 
-        var kept = new List<Ownership.Owner>();
+        var kept = new List<Owner>();
 
         foreach (var name in names)
         {
@@ -567,8 +567,8 @@ internal static class Ownership
         }
 
         var gone = new List<int>();
-        var pickedUp = new List<Ownership.Claim>();
-        var left = new List<Ownership.Owner>();
+        var pickedUp = new List<Claim>();
+        var left = new List<Owner>();
 
         foreach (var claim in claims.Values)
         {
@@ -659,7 +659,7 @@ internal static class Ownership
 
     private static void RestoreClaims()
     {
-        List<KeyValuePair<string, Ownership.Owner>> missing = null;
+        List<KeyValuePair<string, Owner>> missing = null;
 
         foreach (var entry in levelItems)
         {
@@ -681,7 +681,7 @@ internal static class Ownership
 
             if (missing == null)
             {
-                missing = new List<KeyValuePair<string, Ownership.Owner>>();
+                missing = new List<KeyValuePair<string, Owner>>();
             }
 
             missing.Add(entry);
@@ -732,7 +732,7 @@ internal static class Ownership
         return false;
     }
 
-    private static void OwnerPickedUp(Ownership.Claim claim)
+    private static void OwnerPickedUp(Claim claim)
     {
         // This skips a claim that is no longer held.
         if (!claims.ContainsKey(claim.ViewId))
@@ -761,9 +761,9 @@ internal static class Ownership
         Plugin.Log.LogInfo(claim.Name + " picked up their " + DisplayName(ItemNameOf(claim.InstanceName)) + ".");
     }
 
-    private static void OwnerLeft(Ownership.Owner owner)
+    private static void OwnerLeft(Owner owner)
     {
-        foreach (var claim in new List<Ownership.Claim>(claims.Values))
+        foreach (var claim in new List<Claim>(claims.Values))
         {
             // This matches by Steam ID as well as by object, so every purchase by the same player
             // is released, including queued ones.
@@ -773,7 +773,7 @@ internal static class Ownership
             }
         }
 
-        foreach (var entry in new List<KeyValuePair<string, Ownership.Owner>>(owners))
+        foreach (var entry in new List<KeyValuePair<string, Owner>>(owners))
         {
             if (entry.Value.SteamId == owner.SteamId)
             {
@@ -783,7 +783,7 @@ internal static class Ownership
 
         foreach (var queue in waiting.Values)
         {
-            var rest = new List<Ownership.Owner>(queue);
+            var rest = new List<Owner>(queue);
             rest.RemoveAll(o => o.SteamId == owner.SteamId);
             // Queue has no remove-by-value, so the queue is rebuilt in its original order without
             // this player.
@@ -794,9 +794,9 @@ internal static class Ownership
         Plugin.Log.LogInfo(owner.Name + " left, so the items they bought are free for anyone now.");
     }
 
-    private static void Forget(Ownership.Owner owner)
+    private static void Forget(Owner owner)
     {
-        foreach (var entry in new List<KeyValuePair<string, Ownership.Owner>>(owners))
+        foreach (var entry in new List<KeyValuePair<string, Owner>>(owners))
         {
             if (entry.Value == owner)
             {
@@ -804,7 +804,7 @@ internal static class Ownership
             }
         }
 
-        foreach (var entry in new List<KeyValuePair<string, Ownership.Owner>>(levelItems))
+        foreach (var entry in new List<KeyValuePair<string, Owner>>(levelItems))
         {
             if (entry.Value == owner)
             {
@@ -922,7 +922,7 @@ internal static class Ownership
             return;
         }
 
-        var claim = new Ownership.Claim
+        var claim = new Claim
         {
             ViewId = viewId,
             InstanceName = instanceName,
@@ -944,7 +944,7 @@ internal static class Ownership
         }
     }
 
-    private static PhysGrabObject Resolve(Ownership.Claim claim)
+    private static PhysGrabObject Resolve(Claim claim)
     {
         var photon = PhotonView.Find(claim.ViewId);
 
@@ -1245,7 +1245,7 @@ internal static class Ownership
         public string Name;
         public bool GrabLocked;
         public bool UseLocked;
-        public Ownership.Owner Owner;
+        public Owner Owner;
         /// <summary>
         /// A negative value means the owner is currently present.
         /// </summary>

@@ -26,7 +26,7 @@ internal static class Respawn
     /// <summary>
     /// On the host, the respawns in progress, keyed by the avatar's view ID.
     /// </summary>
-    private static readonly Dictionary<int, Respawn.Pending> pending = new Dictionary<int, Respawn.Pending>();
+    private static readonly Dictionary<int, Pending> pending = new Dictionary<int, Pending>();
     /// <summary>
     /// On every client, when each respawn in progress ends, keyed by the avatar's view ID.
     /// </summary>
@@ -67,7 +67,7 @@ internal static class Respawn
     private static void HostTick()
     {
         // A copy, because finishing a respawn sends an event that may come straight back.
-        foreach (var entry in new List<KeyValuePair<int, Respawn.Pending>>(pending))
+        foreach (var entry in new List<KeyValuePair<int, Pending>>(pending))
         {
             var respawn = entry.Value;
 
@@ -180,7 +180,7 @@ internal static class Respawn
         }
 
         var seconds = Plugin.RespawnSeconds.Value;
-        pending[viewId] = new Respawn.Pending
+        pending[viewId] = new Pending
         {
             Avatar = avatar,
             Level = LevelGenerator.Instance,
