@@ -44,7 +44,7 @@ internal static class Net
         object[] body = new object[data.Length + 1];
         body[0] = Tag;
         data.CopyTo(body, 1);
-        PhotonNetwork.RaiseEvent(code, body, options, ExitGames.Client.Photon.SendOptions.SendReliable);
+        PhotonNetwork.RaiseEvent(code, body, options, SendOptions.SendReliable);
     }
 
     /// The event's payload minus the tag, or null for an event that isn't ours.

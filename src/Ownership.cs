@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using ExitGames.Client.Photon;
 using Photon.Pun;
-using Photon.Realtime;
 using UnityEngine;
 
 /*
