@@ -42,7 +42,7 @@ internal static class GameAccess {
     internal static int GrabLayers(PhysGrabber grabber) =>
         grabber != null && grabMask != null ? grabMask(grabber).value : -1;
 
-    /// True when the private fields avatar resurrection acts on were all found.
+    /// True when the private fields that respawning acts on were all found.
     internal static bool RespawnSupported =>
         avatarDisabled != null && avatarDeathHead != null && headPhysics != null && headTriggered != null;
 

@@ -10,11 +10,10 @@ internal static class Net
 {
     internal const string Tag = "ImprovedShop";
 
-    /// Resurrection exchange events.
+    // Event codes must stay distinct and below 200; Photon keeps 200 and up for its own events.
+
+    /// Respawn events.
     internal const byte RespawnRequest = 186;
-    /// <summary>
-    /// Event codes must stay distinct and below 200; Photon keeps 200 and up for its own events.
-    /// </summary>
     internal const byte RespawnStart = 187;
     internal const byte RespawnFinish = 188;
     internal const byte RespawnDenied = 189;
