@@ -66,7 +66,7 @@ internal static class Respawn
 
     private static void HostTick()
     {
-        // A copy, because finishing a respawn sends an event that may come straight back.
+        // A copy, because each finished respawn is removed inside the loop.
         foreach (var entry in new List<KeyValuePair<int, Pending>>(pending))
         {
             var respawn = entry.Value;
