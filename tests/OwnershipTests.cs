@@ -206,7 +206,7 @@ public class OwnershipTests
     [Fact]
     public void ResetsUnlockEverything()
     {
-        var me = Start(RunManager.Level.Play);
+        Start(RunManager.Level.Play);
         BuyAndPlace("Gun", Tool, Bob);
         RunManager.instance.ResetProgress();
         Assert.True(SentTo(Net.OwnerCleared, 501, -1));
